@@ -1,0 +1,30 @@
+using System.Threading;
+using SolveDor.Properties;
+using Xunit;
+
+namespace SolveDor.Tests
+{
+    public class SolveDorTests
+    {
+        [Fact]
+        public void SignalRunsTheHandlerOnTheWorkItemsThread()
+        {
+            WorkItem item = new WorkItem();
+            ManualResetEvent ran = new ManualResetEvent(false);
+            Thread handlerThread = null;
+            item.fWorkItemHandler += () => { handlerThread = Thread.CurrentThread; ran.Set(); };
+
+            item.Signal();
+
+            Assert.True(ran.WaitOne(5000));
+            Assert.NotSame(Thread.CurrentThread, handlerThread);
+            item.Stop();
+        }
+
+        [Fact]
+        public void TrayIconImageLoads()
+        {
+            Assert.NotNull(Resources.menubaricon1_2);
+        }
+    }
+}
