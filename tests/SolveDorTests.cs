@@ -18,6 +18,8 @@ namespace SolveDor.Tests
 
             Assert.True(ran.WaitOne(5000));
             Assert.NotSame(Thread.CurrentThread, handlerThread);
+            // A foreground thread would keep the process alive after Quit.
+            Assert.True(handlerThread.IsBackground);
             item.Stop();
         }
 

@@ -105,6 +105,7 @@ namespace SolveDor
         public void EnableNotifyTimer(bool enable)
         {
             fNotifyTimer.Enabled = enable;
+            fDriverTimer.Enabled = enable;
             if (enable)
             {
                 // Resetting to "[]" forces the next rebuild to post again and possibly prompt,
@@ -608,7 +609,7 @@ namespace SolveDor
                     newm.fModel = model;
                     fDeviceListWithNames[key] = newm;
 
-                    if (newm.fFirmware == null)
+                    if (newm.fFirmware != null)
                     {
                         CheckCurrentFirmware(newm);
                     }

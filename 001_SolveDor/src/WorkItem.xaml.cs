@@ -51,6 +51,8 @@ namespace SolveDor
             fMutex = new Mutex();
             fEvent = new ManualResetEvent(false);
             fThread = new Thread(new ThreadStart(ThreadLoop));
+            // A background thread ends with the program, so Quit does not leave the process running.
+            fThread.IsBackground = true;
             fThread.Start();
         }
 
