@@ -8,24 +8,21 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 
+// Holds nothing: the list is read from the file on each call.
 public struct DeviceListInterface
 {
-    public int fOpen;
 }
 
 public static unsafe class Module1
 {
     public static DeviceListInterface* Create()
     {
-        DeviceListInterface* t = (DeviceListInterface*)Marshal.AllocHGlobal(sizeof(DeviceListInterface));
-        t->fOpen = 1;
-        return t;
+        return (DeviceListInterface*)Marshal.AllocHGlobal(sizeof(DeviceListInterface));
     }
 
-    // The destructor.
+    // The destructor: there is nothing to tear down.
     public static void il(DeviceListInterface* t)
     {
-        t->fOpen = 0;
     }
 
     public static void delete(void* t, uint size)
@@ -37,7 +34,7 @@ public static unsafe class Module1
     {
         List<string[]> services = new List<string[]>();
         string path = Environment.GetEnvironmentVariable("FENSANIA_DEVICES");
-        if (t->fOpen == 0 || string.IsNullOrEmpty(path) || !File.Exists(path))
+        if (string.IsNullOrEmpty(path) || !File.Exists(path))
         {
             return services;
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 
 namespace SydeRia
@@ -43,10 +44,7 @@ namespace SydeRia
         /// </summary>
         public int ComapreTo(FirmwareVersion other)
         {
-            if (fMajor != other.fMajor) return fMajor.CompareTo(other.fMajor);
-            if (fMinor != other.fMinor) return fMinor.CompareTo(other.fMinor);
-            if (fBugfix != other.fBugfix) return fBugfix.CompareTo(other.fBugfix);
-            return fBuild.CompareTo(other.fBuild);
+            return new Version(fMajor, fMinor, fBugfix, fBuild).CompareTo(new Version(other.fMajor, other.fMinor, other.fBugfix, other.fBuild));
         }
     }
 }
