@@ -24,6 +24,27 @@ namespace SolveDor.Tests
         }
 
         [Fact]
+        public void SignalRunsTheHandlerAgainAfterItThrew()
+        {
+            WorkItem item = new WorkItem();
+            ManualResetEvent threw = new ManualResetEvent(false);
+            ManualResetEvent ranAgain = new ManualResetEvent(false);
+            int runs = 0;
+            item.fWorkItemHandler += () =>
+            {
+                if (++runs == 1) { threw.Set(); throw new System.InvalidOperationException(); }
+                ranAgain.Set();
+            };
+
+            item.Signal();
+            Assert.True(threw.WaitOne(5000));
+            item.Signal();
+
+            Assert.True(ranAgain.WaitOne(5000));
+            item.Stop();
+        }
+
+        [Fact]
         public void TrayIconImageLoads()
         {
             Assert.NotNull(Resources.menubaricon1_2);

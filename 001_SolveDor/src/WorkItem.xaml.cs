@@ -35,8 +35,17 @@ namespace SolveDor
                     if (b == true)
                     {
                         // handle the event
-                        if(fWorkItemHandler != null)
-                            fWorkItemHandler();
+                        // A handler that throws ends only this run, not the loop.
+                        try
+                        {
+                            if(fWorkItemHandler != null)
+                                fWorkItemHandler();
+                        }
+                        catch(Exception e)
+                        {
+                            System.Console.WriteLine("\nException Caught in WorkItem");
+                            System.Console.WriteLine("Message :{0} ", e.Message);
+                        }
                     }                   
                 }
             }
