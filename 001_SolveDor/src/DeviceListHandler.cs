@@ -188,11 +188,12 @@ namespace SolveDor
 
         /// <summary>
         /// Hosts also re-fetch their name, because only hosts take their displayed name from the
-        /// datastore.
+        /// datastore. The discovery entries are passed, as the Set* methods key results by the
+        /// discovery name.
         /// </summary>
         private void CheckAllFirmware(Object sender, Object e)
         {
-            foreach (var element in fDeviceListWithNames)
+            foreach (var element in fUnalteredDeviceList)
             {
                 FindModel(element.Value);
                 FindFirmware(element.Value);
@@ -584,10 +585,14 @@ namespace SolveDor
                 if (fDeviceListWithNames.ContainsKey(key))
                 {
                     // A new FENSANIADeviceInfo is built from the stored entry and swapped in,
-                    // rather than changing the stored object in place.
-                    FENSANIADeviceInfo newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
-                    newm.fName = name;
-                    fDeviceListWithNames[key] = newm;
+                    // rather than changing the stored object in place. The lock keeps lookups
+                    // that finish together from overwriting each other's field.
+                    lock (fDeviceListWithNames)
+                    {
+                        FENSANIADeviceInfo newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
+                        newm.fName = name;
+                        fDeviceListWithNames[key] = newm;
+                    }
 
                     fStackPanel.Dispatcher.Invoke(RefreshStackPanel);
                 }
@@ -605,9 +610,13 @@ namespace SolveDor
                 String key = m.fUID + m.fServiceType + m.fName;
                 if (fDeviceListWithNames.ContainsKey(key))
                 {
-                    FENSANIADeviceInfo newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
-                    newm.fModel = model;
-                    fDeviceListWithNames[key] = newm;
+                    FENSANIADeviceInfo newm;
+                    lock (fDeviceListWithNames)
+                    {
+                        newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
+                        newm.fModel = model;
+                        fDeviceListWithNames[key] = newm;
+                    }
 
                     if (newm.fFirmware != null)
                     {
@@ -628,9 +637,13 @@ namespace SolveDor
                 String key = m.fUID + m.fServiceType + m.fName;
                 if (fDeviceListWithNames.ContainsKey(key))
                 {
-                    FENSANIADeviceInfo newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
-                    newm.fFirmware = FirmwareVersion.CreateFirmwareVersion(firmware);
-                    fDeviceListWithNames[key] = newm;
+                    FENSANIADeviceInfo newm;
+                    lock (fDeviceListWithNames)
+                    {
+                        newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
+                        newm.fFirmware = FirmwareVersion.CreateFirmwareVersion(firmware);
+                        fDeviceListWithNames[key] = newm;
+                    }
 
                     // The online check needs the model for its URL, so it only runs once a model
                     // is known.
@@ -653,9 +666,12 @@ namespace SolveDor
                 String key = m.fUID + m.fServiceType + m.fName;
                 if (fDeviceListWithNames.ContainsKey(key))
                 {
-                    var newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
-                    newm.fFirmwareUpdateVersion = firmwareUpdateVersion;
-                    fDeviceListWithNames[key] = newm;
+                    lock (fDeviceListWithNames)
+                    {
+                        var newm = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
+                        newm.fFirmwareUpdateVersion = firmwareUpdateVersion;
+                        fDeviceListWithNames[key] = newm;
+                    }
 
                     fStackPanel.Dispatcher.Invoke(RefreshStackPanel);
                 }
