@@ -172,6 +172,7 @@ namespace SolveDor
                     Console.WriteLine( "Removed exe from startup" );
                 }
             }
+            registryKey.Close();
         }
 
         private void LaunchOnStartup(object sender, RoutedEventArgs e)
