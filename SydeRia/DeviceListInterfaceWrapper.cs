@@ -33,18 +33,17 @@ namespace SydeRia
 
         private unsafe void ReleaseDeviceList()
         {
-            DeviceListInterface* t = this.fDeviceListInterface;
-            if (t != null)
+            if (this.fDeviceListInterface != null)
             {
-                Module1.il(t);
-                Module1.delete((void*)t, 4u);
+                Module1.Destroy(this.fDeviceListInterface);
+                Module1.delete(this.fDeviceListInterface, 4u);
                 // Clearing the pointer makes any later call skip the release, so disposing twice
                 // never frees the list twice.
                 this.fDeviceListInterface = null;
             }
         }
 
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // The native list is released only when disposing is true.
             if (disposing)

@@ -21,7 +21,7 @@ public static unsafe class Module1
     }
 
     // The destructor: there is nothing to tear down.
-    public static void il(DeviceListInterface* t)
+    public static void Destroy(DeviceListInterface* t)
     {
     }
 
