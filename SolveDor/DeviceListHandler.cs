@@ -525,8 +525,7 @@ namespace SolveDor
                     { 
                         String url = HttpUtility.UrlPathEncode(m.fURL + "datastore/ext/caps/firmware_update");
                         String json = await fHttp.GetStringAsync(url);
-                        String firmwareUpdateCapable = json;
-                        firmwareUpdateCapable = ParseJson("value", json);
+                        String firmwareUpdateCapable = ParseJson("value", json);
 
                         System.Console.WriteLine(m.fName + " FirmwareUpdateVersion: " + firmwareUpdateCapable);
                         SetFirmwareUpdateVersion(m, firmwareUpdateCapable);
@@ -552,8 +551,7 @@ namespace SolveDor
                     {
                         String url = HttpUtility.UrlPathEncode(m.fURL + "datastore/avb/" + m.fUID + "/model_name");
                         String json = await fHttp.GetStringAsync(url);
-                        String modelname = json;
-                        modelname = ParseJson("value", json);
+                        String modelname = ParseJson("value", json);
 
                         System.Console.WriteLine(m.fName + " Model: " + modelname);
                         SetModel(m, modelname);
